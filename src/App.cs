@@ -70,7 +70,7 @@ namespace AppLauncer
 
             foreach (String dir in dirs)
             {
-                String p = dir.Substring(dir.LastIndexOf('\\') + 1);
+                String p = Path.GetFileName(dir);
 
                 if (p.ToLower().IndexOf(s.ToLower())==0 && found==null)
                 {
@@ -98,10 +98,10 @@ namespace AppLauncer
                     String st = findDir(p, dirs);
                     if (st!=null)
                     {
-                        string[] files = Directory.GetFiles(st);
+                        string[] files = Directory.GetFiles(Path.Combine(main.getProperties().getApplicationPath(), st));
                         foreach (String f in files)
                         {
-                            ret += f + ";";
+                            ret += Path.Combine(st, Path.GetFileName(f)) + ";";
                         }
                     }
                 }
@@ -148,14 +148,15 @@ namespace AppLauncer
 
             String[] strings = launch.Split(new string[] { "%" }, 10, StringSplitOptions.None);
 
-            foreach (String s in strings) {
+            for (int i = 0; i < strings.Length; i++) {
+                String s = strings[i];
 
                 log.WriteLine("split " + s);
 
-                if (s.Length == 0) {
+                if (s.Length == 0 && i > 0 && i < strings.Length - 1) {
                     cmd += "%";
                 } 
-                else if (s.Equals(s.ToUpper()))
+                else if (s.Equals(s.ToUpper()) && s.Any(Char.IsLetter))
                 {
                      cmd += parseVariable(s, sortedlist);
                 }
@@ -181,7 +182,7 @@ namespace AppLauncer
 
             this.process = Process.Start(info);
 
-            log.WriteLine("started process " + process+" (could be null)");
+            log.WriteLine("started process " + process?.Id + " (could be null)");
 
             launched = true;
             return true;

@@ -56,7 +56,8 @@ namespace AppLauncer
 
         public String getTempPath()
         {
-            return Environment.GetFolderPath(Environment.SpecialFolder.InternetCache);
+            String p = Environment.GetFolderPath(Environment.SpecialFolder.InternetCache);
+            return p.Length > 0 ? p : Path.GetTempPath();
         }
 
         public String get(String name)

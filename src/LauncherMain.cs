@@ -43,7 +43,7 @@ namespace AppLauncer
                 form.Text = this.properties.getTitle();
                 log.WriteLine("Launching");
 
-                Image img = Image.FromFile("assets\\img\\splash.png");
+                Image img = Image.FromFile(Path.Combine("assets", "img", "splash.png"));
                 int formW = img.Width;
                 int formH = img.Height + 20;
 
@@ -62,6 +62,7 @@ namespace AppLauncer
 
                 Screen myScreen = Screen.FromControl(form);
                 Rectangle area = myScreen.WorkingArea;
+                form.StartPosition = FormStartPosition.Manual;
                 form.Location = new Point(Math.Max(area.X, area.X + (area.Width - formW) / 2), Math.Max(area.Y, area.Y + (area.Height - formH) / 2));
                 form.Size = new System.Drawing.Size(formW, formH);
 

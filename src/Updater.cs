@@ -114,6 +114,7 @@ namespace AppLauncer
                     CopyStream(s, ts);
 
                     ts.Close();
+                    s.Close();
 
                     // unzip
                     Directory.CreateDirectory(destFolder);
@@ -133,6 +134,7 @@ namespace AppLauncer
                 }
 
             }
+            file.Close();
 
             // update finished
             infoline = "done";

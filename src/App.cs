@@ -158,7 +158,12 @@ namespace AppLauncer
                 } 
                 else if (s.Equals(s.ToUpper()) && s.Any(Char.IsLetter))
                 {
-                     cmd += parseVariable(s, sortedlist);
+                     String v = parseVariable(s, sortedlist);
+                     if (v == null)
+                     {
+                         return false;
+                     }
+                     cmd += v;
                 }
                 else
                 {

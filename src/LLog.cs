@@ -19,7 +19,6 @@ namespace AppLauncer
         internal void WriteLine(string p)
         {
             log.Info(DateTime.Now + " - " + name + " - " + p);
-            log.Fatal("test");
         }
     }
 }

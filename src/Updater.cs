@@ -54,6 +54,7 @@ namespace AppLauncer
             catch (Exception e)
             {
                 log.WriteLine("got exception " + e);
+                updating = false;
             }
             log.WriteLine("Updater loop out");
         }
@@ -111,9 +112,14 @@ namespace AppLauncer
                     Stream s = request.GetResponse().GetResponseStream();
 
                     FileStream ts = File.Create(tempfilepath);
-                    CopyStream(s, ts);
-
-                    ts.Close();
+                    try
+                    {
+                        CopyStream(s, ts);
+                    }
+                    finally
+                    {
+                        ts.Close();
+                    }
                     s.Close();
 
                     // unzip
@@ -130,6 +136,7 @@ namespace AppLauncer
                             log.WriteLine("skipping zip entry " + entry.FileName);
                         }
                     }
+                    z.Dispose();
 
                 }
 

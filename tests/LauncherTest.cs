@@ -139,6 +139,17 @@ namespace AppLauncher.Tests
         }
 
         [Fact]
+        public void LaunchesWhatIsInstalledWhenADownloadFails()
+        {
+            publish("app-1.0\nlib-1.0\n", "app-1.0", "run.sh");
+
+            start("sh %APP%/run.sh", "");
+
+            waitFor(() => launcher.HasExited, 60);
+            Assert.Equal(new[] { appPath, "app-1.0/run.sh" }, File.ReadAllLines(Path.Combine(appPath, "ran.txt")));
+        }
+
+        [Fact]
         public void ChecksForUpdatesWhileTheAppRuns()
         {
             publish("app-1.0\n", "app-1.0", "run.sh");

@@ -14,7 +14,7 @@ namespace AppLauncer
     {
         private LProperties properties = new LProperties();
 
-        private Label tb;
+        private Label statusLine;
         private LLog log = new LLog("Main");
         private Updater updater;
         private App app;
@@ -53,12 +53,12 @@ namespace AppLauncer
                 pBox.Height = img.Height;
                 form.Controls.Add(pBox);
 
-                tb = new Label();
-                tb.Text = this.properties.get("url.update");
-                tb.Width = formW;
-                tb.Height = 20;
-                tb.Top = formH - 20;
-                form.Controls.Add(tb);
+                statusLine = new Label();
+                statusLine.Text = this.properties.get("url.update");
+                statusLine.Width = formW;
+                statusLine.Height = 20;
+                statusLine.Top = formH - 20;
+                form.Controls.Add(statusLine);
 
                 Screen myScreen = Screen.FromControl(form);
                 Rectangle area = myScreen.WorkingArea;
@@ -82,7 +82,7 @@ namespace AppLauncer
 
         private void timerTick(Object myObject, EventArgs myEventArgs)
         {
-            tb.Text = "Status " + this.getInfo();
+            statusLine.Text = "Status " + this.getInfo();
 
             if (app.isLaunched())
             {

@@ -90,9 +90,9 @@ namespace AppLauncer
                 }
 
                 // for each line
-                string appname = line + ".zip";
+                string zipname = line + ".zip";
                 String destFolder = Path.Combine(main.getProperties().getApplicationPath(), line);
-                String tempfilepath = Path.Combine(main.getProperties().getTempPath(), appname);
+                String tempfilepath = Path.Combine(main.getProperties().getTempPath(), zipname);
                 if (!isInside(main.getProperties().getApplicationPath(), destFolder) || !isInside(main.getProperties().getTempPath(), tempfilepath))
                 {
                     log.WriteLine("skipping invalid line " + line);
@@ -105,7 +105,7 @@ namespace AppLauncer
                     infoline = line;
 
                     // get file and unpack
-                    string src = main.getProperties().getUpdateURL() + "/" + appname;
+                    string src = main.getProperties().getUpdateURL() + "/" + zipname;
                     log.WriteLine("getting " + src);
 
                     request = WebRequest.Create(src);

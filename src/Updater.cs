@@ -61,7 +61,7 @@ namespace AppLauncer
 
         static long getMSecs()
         {
-            return System.DateTime.Now.Ticks /10000;
+            return System.DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
         }
         
 
